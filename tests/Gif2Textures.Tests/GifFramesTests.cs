@@ -222,4 +222,31 @@ public class GifFramesTests
 			return $"{v:x2}{(v * 5) & 255:x2}{255 - v:x2}ff";
 		});
 	}
+
+	// each frame of frames17.gif (100 x 60) and wide.gif (2100 x 100) is one colour
+	static void AssertEveryFrameHasATexture(GifFrames gif, int frameCount, int width, int height)
+	{
+		Assert.Equal(frameCount, gif.GetFrameCount());
+		var used = new HashSet<Texture>();
+		for (int i = 0; i < frameCount; i++)
+			used.Add(AssertFrame(gif, i, width, height, (x, y) => $"{i * 15:x2}80{255 - i * 15:x2}ff"));
+		Assert.Equal(gif.GetTextureCount(), used.Count);
+		Assert.Equal(gif.GetTextureCount(), gif.GetLoadedTextures().Length);
+	}
+
+	[Fact]
+	public void ShrinksToMaxTextureCountWithoutEmptyTextures()
+	{
+		var gif = new GifFrames();
+		Assert.Equal(GifFrames.LoadingState.SUCCEED, gif.Load(Open("frames17.gif"), new GifFrames.Config { MaxTextureSize = 128, ShrinkFrameToFitTexture = true, MaxTextureCount = 4, ExcludeFirstFrameFromAtlas = false }));
+		AssertEveryFrameHasATexture(gif, 17, 62, 37);
+	}
+
+	[Fact]
+	public void PacksFrameWiderThanAtlas()
+	{
+		var gif = new GifFrames();
+		Assert.Equal(GifFrames.LoadingState.SUCCEED, gif.Load(Open("wide.gif")));
+		AssertEveryFrameHasATexture(gif, 2, 2100, 100);
+	}
 }

@@ -213,7 +213,7 @@ namespace Gif2Textures
 					textureWidth = Mathf.RoundToInt(m_FrameWidth * shrinkScaleMax) + 2;
 					textureHeight = Mathf.RoundToInt(m_FrameHeight * shrinkScaleMax) + 2;
 
-					textureCount = maxTexCount;
+					textureCount = (frameCountAsRectangle + columnsInNextPow2 * rowsInNextPow2 - 1) / (columnsInNextPow2 * rowsInNextPow2);
 				}
 
 				if (excludeFirstFrameFromAtlas)
@@ -247,7 +247,7 @@ namespace Gif2Textures
 						maxCols = Mathf.Min(maxCols, Mathf.Max(Mathf.NextPowerOfTwo(r * textureWidth), Mathf.NextPowerOfTwo(textureHeight * (residual + r-1) / r)));
 					}
 
-					framesPerLastTexture = Mathf.Min(residual, maxCols / textureWidth);
+					framesPerLastTexture = Mathf.Min(residual, Mathf.Max(maxCols / textureWidth, 1));
 					rowsPerLastTexture = (residual + framesPerLastTexture-1) / framesPerLastTexture;
 					framesPerLastTexture = (residual + rowsPerLastTexture-1) / rowsPerLastTexture;
 					widthPerLastTexture = framesPerLastTexture * textureWidth;
