@@ -10,8 +10,8 @@ using Xunit;
 public class GifFramesTests
 {
 	// frames.gif: 5 frames of 10 x 6, delays 0.1 s to 0.5 s, frame i's top three rows in Colors[i] and the rest black
-	static readonly string[] Colors = { "ff0000ff", "00ff00ff", "0000ffff", "ffff00ff", "ff00ffff" };
 	const string Black = "000000ff", Red = "ff0000ff", Green = "00ff00ff", Blue = "0000ffff", Yellow = "ffff00ff", Clear = "00000000";
+	static readonly string[] Colors = { Red, Green, Blue, Yellow, "ff00ffff" };
 
 	class GatedStream : MemoryStream
 	{

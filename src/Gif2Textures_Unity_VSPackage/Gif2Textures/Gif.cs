@@ -102,7 +102,7 @@ internal class Loader
 	public void GetNextFrame(Color32[] colors, int textureWidth, int textureHeight, int offsetX, int offsetY, int width, int height, out float delay, out bool isFrameDiffersPrev)
 	{
 		var image = m_Images[m_NextIndex++];
-		var before = (Color32[])m_Canvas.Clone();
+		var before = image.Dispose == DisposalMethod.RESTORE ? (Color32[])m_Canvas.Clone() : null;
 		int right = Math.Min(image.Left + image.Width, m_Width), bottom = Math.Min(image.Top + image.Height, m_Height);
 		for (int y = image.Top; y < bottom; ++y)
 		{
@@ -126,7 +126,7 @@ internal class Loader
 		isFrameDiffersPrev = false;
 		for (int i = 0; i < m_Canvas.Length && !isFrameDiffersPrev; ++i)
 			isFrameDiffersPrev = m_Canvas[i].r != m_Prev[i].r || m_Canvas[i].g != m_Prev[i].g || m_Canvas[i].b != m_Prev[i].b || m_Canvas[i].a != m_Prev[i].a;
-		m_Prev = (Color32[])m_Canvas.Clone();
+		Array.Copy(m_Canvas, m_Prev, m_Canvas.Length);
 		delay = image.Delay / 100f;
 
 		if (image.Dispose == DisposalMethod.RESTORE)
@@ -169,7 +169,9 @@ internal class Loader
 			}
 			if (code == clear + 1)
 				break;
-			if (code >= next && prev >= 0) {	// the code being defined: previous string and its first byte
+			if (code >= next && prev >= 0)
+			{
+				// the code being defined: previous string and its first byte
 				stack[top++] = first;
 				c = prev;
 			}

@@ -213,7 +213,7 @@ namespace Gif2Textures
 					textureWidth = Mathf.RoundToInt(m_FrameWidth * shrinkScaleMax) + 2;
 					textureHeight = Mathf.RoundToInt(m_FrameHeight * shrinkScaleMax) + 2;
 
-					textureCount = (frameCountAsRectangle + columnsInNextPow2 * rowsInNextPow2 - 1) / (columnsInNextPow2 * rowsInNextPow2);
+					textureCount = (((((frameCountAsRectangle+columnsInNextPow2-1) / columnsInNextPow2) + rowsInNextPow2-1) / rowsInNextPow2));
 				}
 
 				if (excludeFirstFrameFromAtlas)
