@@ -194,9 +194,9 @@ namespace Gif2Textures
 						var r = Mathf.CeilToInt((float)maxCoumnsPerTexture / c);
 						float shrinkScale;
 						if (textureWidth * c > textureHeight * r)
-							shrinkScale = (float)(maxTexSize / c - 2) / (float)m_FrameWidth;
+							shrinkScale = (float)(maxTexSize / c - 2) / m_FrameWidth;
 						else
-							shrinkScale = (float)(maxTexSize / r - 2) / (float)m_FrameHeight;
+							shrinkScale = (float)(maxTexSize / r - 2) / m_FrameHeight;
 						if (shrinkScale > shrinkScaleMax)
 						{
 							shrinkScaleMax = shrinkScale;
@@ -467,7 +467,7 @@ namespace Gif2Textures
 				while (m_ColorList.Count > 0)
 				{
 					var textureColors = m_ColorList.Dequeue();
-					var newTexture = new Texture2D((int)textureColors.width, (int)textureColors.height, TextureFormat.ARGB32, false);
+					var newTexture = new Texture2D(textureColors.width, textureColors.height, TextureFormat.ARGB32, false);
 					newTexture.SetPixels32(textureColors.colors);
 					newTexture.Apply();
 					m_Textures.Add(newTexture);
