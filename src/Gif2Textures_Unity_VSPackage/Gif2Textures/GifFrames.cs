@@ -187,11 +187,11 @@ namespace Gif2Textures
 				{
 					// adpat to maxTexCount
 
-					var maxCoumnsPerTexture = Mathf.CeilToInt((float)frameCountAsRectangle / maxTexCount);
+					var maxColumnsPerTexture = Mathf.CeilToInt((float)frameCountAsRectangle / maxTexCount);
 					float shrinkScaleMax = 0;
-					for (int c = 1; c <= maxCoumnsPerTexture; c++)
+					for (int c = 1; c <= maxColumnsPerTexture; c++)
 					{
-						var r = Mathf.CeilToInt((float)maxCoumnsPerTexture / c);
+						var r = Mathf.CeilToInt((float)maxColumnsPerTexture / c);
 						float shrinkScale;
 						if (textureWidth * c > textureHeight * r)
 							shrinkScale = (float)(maxTexSize / c - 2) / m_FrameWidth;
