@@ -108,7 +108,6 @@ namespace Gif2Textures
 			for (int i = 0; i < frameCount; ++i)
 				frames[i].textureIdx = -1;
 
-			Config config;
 			bool enableAtlas;
 			bool enableShrink;
 			int maxTexSize;
@@ -116,12 +115,11 @@ namespace Gif2Textures
 			bool excludeFirstFrameFromAtlas;
 			lock (m_Config)
 			{
-				config = m_Config;
-				enableAtlas = config.EnableAtlas;
-				enableShrink = config.ShrinkFrameToFitTexture;
-				maxTexSize = config.MaxTextureSize;
-				maxTexCount = config.MaxTextureCount;
-				excludeFirstFrameFromAtlas = config.ExcludeFirstFrameFromAtlas;
+				enableAtlas = m_Config.EnableAtlas;
+				enableShrink = m_Config.ShrinkFrameToFitTexture;
+				maxTexSize = m_Config.MaxTextureSize;
+				maxTexCount = m_Config.MaxTextureCount;
+				excludeFirstFrameFromAtlas = m_Config.ExcludeFirstFrameFromAtlas;
 			}
 
 			if (maxTexSize <= 0)
